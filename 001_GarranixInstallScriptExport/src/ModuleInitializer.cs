@@ -11,6 +11,7 @@ namespace Garranix.InstallScript.Export
         /// <summary>
         /// Used to initialize the Assembly resolver on module laod. 
         /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
         public static void Run()
         {
             // Subscribing adds to the domain's resolver chain, so calling Run twice would register

@@ -5,6 +5,7 @@ namespace Garranix.Tools
 {
     class ModuleInitializer
     {
+        [System.Runtime.CompilerServices.ModuleInitializer]
         public static void Run()
         {
             AppDomain.CurrentDomain.AssemblyResolve += CurrentDomain_AssemblyResolve;

@@ -125,19 +125,19 @@ namespace Garranix.Tools
                 if (cp["help"] != null)
                 {
                     TheLog.WriteLine("", null);
-                    TheLog.WriteLine(@"-help\t\t\t\tShow this list.", null);
-                    TheLog.WriteLine(@"-list [website]\t\tList virtual directories.", null);
-                    TheLog.WriteLine(@"-iisversion.\t\t\tShow detected IIS version.", null);
-                    TheLog.WriteLine(@"-rules [virt.dir]\tList IP Rules.", null);
-                    TheLog.WriteLine(@"-lanaccess [virt.dir]\tSet the Lan Access rights for the virtual directory.", null);
-                    TheLog.WriteLine(@"-wanaccess [virt.dir]\tSet the Wan Access rights for the virtual directory.", null);
+                    TheLog.WriteLine("-help\t\t\t\tShow this list.", null);
+                    TheLog.WriteLine("-list [website]\t\tList virtual directories.", null);
+                    TheLog.WriteLine("-iisversion.\t\t\tShow detected IIS version.", null);
+                    TheLog.WriteLine("-rules [virt.dir]\tList IP Rules.", null);
+                    TheLog.WriteLine("-lanaccess [virt.dir]\tSet the Lan Access rights for the virtual directory.", null);
+                    TheLog.WriteLine("-wanaccess [virt.dir]\tSet the Wan Access rights for the virtual directory.", null);
 
                     return;
                 }
 
                 if (cp["list"] != null)
                 {
-                    var website = cp["listvd"];
+                    var website = cp["list"];
 
                     // A bare switch yields "true", which here means the default web site. With no
                     // value at all, the whole structure is listed.
@@ -161,7 +161,7 @@ namespace Garranix.Tools
                 if (cp["rules"] != null)
                 {
                     var virdir = cp["rules"];
-                    _rsdiis.LogIpRules("IP Security Rules", virdir);
+                    _rsdiis.LogIpRules("IP Security Rules", new[] { virdir });
 
                     return;
                 }
@@ -174,7 +174,7 @@ namespace Garranix.Tools
                     // effect.
                     _rsdiis.SetIPSecurityAllowOnlyLan(virdir);
                     TheLog.WriteLine(string.Format(@"Setting 'Only LAN Access' rules on '{0}'.", virdir), null);
-                    _rsdiis.LogIpRules("New rules", virdir);
+                    _rsdiis.LogIpRules("New rules", new[] { virdir });
                     Tools.RestartIIS();
                     return;
                 }
@@ -184,7 +184,7 @@ namespace Garranix.Tools
                     string virdir = cp["wanaccess"];
                     _rsdiis.SetIPSecurityAllowWan(virdir);
                     TheLog.WriteLine(string.Format(@"Setting 'WAN Access' rules on '{0}'.", virdir), null);
-                    _rsdiis.LogIpRules("New rules", virdir);
+                    _rsdiis.LogIpRules("New rules", new[] { virdir });
                     Tools.RestartIIS();
                     return;
                 }

@@ -113,7 +113,7 @@ namespace Garranix.Classes.IIS.Wrapper.WebAdministration
                 var appPool = iis.ApplicationPools.Add(sName);
                 // Empty user name and password are passed, so the identity type alone is set.
                 appPool.SetIdentityType(appPoolIdentity, "", "");
-                appPool.ManagedPipelineMode = managedPipelineMode;
+                appPool.ManagedPipelineMode = (Microsoft.Web.Administration.ManagedPipelineMode)managedPipelineMode;
                 // The runtime version is written as "v" plus major and minor only, so a Version of
                 // 4.0.30319 becomes "v4.0" and 2.0.50727 becomes "v2.0"; build and revision are
                 // never used.

@@ -1,0 +1,8 @@
+namespace Garranix.Classes.IIS.Wrapper.Interfaces
+{
+    public interface IIsapiCgiRestriction
+    {
+        string Path { get; }
+        bool Allowed { get; }
+    }
+}
