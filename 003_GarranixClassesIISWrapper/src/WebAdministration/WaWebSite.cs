@@ -110,12 +110,17 @@ namespace Garranix.Classes.IIS.Wrapper.WebAdministration
                 var rules = s.GetCollection();
                 foreach (var rule in webDAVAuthoringRules)
                 {
-                    var entry = rules.CreateElement("add");
-                    entry["users"] = rule.Users;
-                    entry["roles"] = rule.Roles;
-                    entry["path"] = rule.Path;
+                    // IIS keeps one rule for the same users, roles and path: it gets the new access.
+                    var entry = rules.FirstOrDefault(r => (string)r["users"] == rule.Users && (string)r["roles"] == rule.Roles && (string)r["path"] == rule.Path);
+                    if (entry == null)
+                    {
+                        entry = rules.CreateElement("add");
+                        entry["users"] = rule.Users;
+                        entry["roles"] = rule.Roles;
+                        entry["path"] = rule.Path;
+                        rules.Add(entry);
+                    }
                     entry["access"] = rule.Access.ToString();
-                    rules.Add(entry);
                 }
             });
         }
