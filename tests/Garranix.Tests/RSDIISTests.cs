@@ -345,6 +345,10 @@ namespace Garranix.Tests
                 Assert.Equal("Default Web Site", defaultWebSite("name=\"Default Web Site\" id=\"9\""));
                 Assert.Equal("Standaardwebsite", defaultWebSite("name=\"Standaardwebsite\" id=\"9\""));
                 Assert.Equal("", defaultWebSite("name=\"Other\" id=\"9\""));
+                var bInstalled = true;
+                var sLog = StandIn.Log(() => bInstalled = new RSDIIS().InstallSCWebSite());
+                Assert.False(bInstalled);
+                Assert.Contains("Error: No Default Site", sLog);
             }
             finally
             {
