@@ -63,11 +63,6 @@ namespace Microsoft.Web.Administration
         {
             return new ConfigurationElementCollection(Xml, _changing);
         }
-
-        public ConfigurationElementCollection GetCollection(string sName)
-        {
-            return GetChildElement(sName).GetCollection();
-        }
     }
 
     public class ConfigurationSection : ConfigurationElement
@@ -98,11 +93,6 @@ namespace Microsoft.Web.Administration
         private IEnumerable<XElement> Items
         {
             get { return Xml.Elements().Where(x => _itemNames.Contains(x.Name.LocalName)); }
-        }
-
-        public int Count
-        {
-            get { return Items.Count(); }
         }
 
         public T CreateElement(string sName)

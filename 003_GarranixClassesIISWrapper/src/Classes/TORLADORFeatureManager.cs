@@ -11,13 +11,11 @@ namespace Garranix.Classes
 
     public class TORLADORFeature
     {
-        public TORLADORFeature(string sName, FeatureStatus installState)
+        public TORLADORFeature(FeatureStatus installState)
         {
-            Name = sName;
             InstallState = installState;
         }
 
-        public string Name { get; private set; }
         public FeatureStatus InstallState { get; private set; }
     }
 
@@ -53,7 +51,7 @@ namespace Garranix.Classes
             if (nExitCode != 0) return null;
 
             var bEnabled = Regex.IsMatch(sInfo, @"^State : Enabled\s*$", RegexOptions.Multiline);
-            return new TORLADORFeature(sName, bEnabled ? FeatureStatus.Enabled : FeatureStatus.Disabled);
+            return new TORLADORFeature(bEnabled ? FeatureStatus.Enabled : FeatureStatus.Disabled);
         }
     }
 }
