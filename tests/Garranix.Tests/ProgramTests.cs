@@ -99,9 +99,12 @@ namespace Garranix.Tests
             Assert.Contains("Added firewall rule 'iGarranix Port 8131 (HTTP)' for TCP port 8131 (Private)", sOutput);
             Assert.Contains("IIS-IPSecurity Enabled", File.ReadAllText(StandIn.File("servicing", "features")));
 
-            var sRules = File.ReadAllText(StandIn.File("system32", "firewall-rules"));
-            Assert.Contains("name=Storecenter Port 80 (HTTP)|dir=in|action=allow|protocol=TCP|localport=80|profile=private", sRules);
-            Assert.DoesNotContain("HTTP poort 80", sRules);
+            // A rerun replaces the rules on the same ports, whatever their name, and leaves no duplicates.
+            StandIn.RunTools();
+            var sRules = File.ReadAllLines(StandIn.File("system32", "firewall-rules"));
+            Assert.Equal(2, sRules.Length);
+            Assert.Contains(sRules, s => s.Contains("name=Storecenter Port 80 (HTTP)|dir=in|action=allow|protocol=TCP|localport=80|profile=private"));
+            Assert.Contains(sRules, s => s.Contains("name=iGarranix Port 8131 (HTTP)|dir=in|action=allow|protocol=TCP|localport=8131|profile=private"));
         }
 
         [Fact]

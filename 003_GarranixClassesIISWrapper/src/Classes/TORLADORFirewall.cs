@@ -18,15 +18,16 @@ namespace Garranix.Classes
     public static class TORLADORFirewall
     {
         /// <summary>
-        /// A rule that does not exist is not an error.
+        /// Removes every inbound rule on the port and protocol, whatever its name, so older entries
+        /// named otherwise than sName go too. No rule to remove is not an error.
         /// </summary>
         public static void RemovePort(string sName, int nPort, Protocol protocol)
         {
             int nExitCode;
-            IIS.Wrapper.Tools.RunProcess("netsh", string.Format("advfirewall firewall delete rule name=\"{0}\" protocol={1} localport={2}",
-                sName, protocol, nPort), out nExitCode);
+            var sOutput = IIS.Wrapper.Tools.RunProcess("netsh", string.Format("advfirewall firewall delete rule name=all dir=in protocol={0} localport={1}",
+                protocol, nPort), out nExitCode);
             if (nExitCode == 0)
-                TheLog.WriteLine("Removed firewall rule '{0}'", sName);
+                TheLog.WriteLine("Removed firewall rules on {0} port {1}: {2}", protocol, nPort, sOutput.Trim().Split('\n')[0].Trim());
         }
 
         /// <summary>
