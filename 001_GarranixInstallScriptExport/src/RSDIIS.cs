@@ -142,15 +142,15 @@ namespace Garranix.InstallScript.Export
 				ProcessStartInfo startInfo = new ProcessStartInfo("NET", "STOP IISADMIN /Y");
 				startInfo.CreateNoWindow = true;
 				startInfo.UseShellExecute = false;
-				Process proc = Process.Start(startInfo);
-				proc.WaitForExit();
+				using (Process proc = Process.Start(startInfo))
+					proc.WaitForExit();
 
 				TheLog.WriteLine("Starting IIS");
 				startInfo = new ProcessStartInfo("iisreset");
 				startInfo.UseShellExecute = false;
 				startInfo.CreateNoWindow = true;
-				Process proc2 = Process.Start(startInfo);
-				proc2.WaitForExit();
+				using (Process proc2 = Process.Start(startInfo))
+					proc2.WaitForExit();
 
 				return true;
 			});
@@ -595,7 +595,7 @@ namespace Garranix.InstallScript.Export
 			return ExceptionHander.Catch(() =>
 			{
 				//if the registry path doesn't exist, the wizard was crashing at the end.
-				RegistryKey localMachineRegistry = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+				using (RegistryKey localMachineRegistry = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
 				using (RegistryKey installPathPossibilities = localMachineRegistry.OpenSubKey("SOFTWARE\\Microsoft\\InetStp\\"))
 				{
 					if (installPathPossibilities == null)
@@ -624,7 +624,7 @@ namespace Garranix.InstallScript.Export
 			return ExceptionHander.Catch(() =>
 			{
 				//if the registry path doesn't exist, the wizard was crashing at the end.
-				RegistryKey localMachineRegistry = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+				using (RegistryKey localMachineRegistry = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
 				using (RegistryKey installPathPossibilities = localMachineRegistry.OpenSubKey("SOFTWARE\\Microsoft\\InetStp\\"))
 				{
 					if (installPathPossibilities == null)
@@ -1031,14 +1031,14 @@ namespace Garranix.InstallScript.Export
 
 		/// <summary>
 		/// Null becomes "". The text is cut at the first NUL, so strings coming from fixed script
-		/// buffers end where the data ends. For example, "abc\0\0\0" becomes "abc". A NUL at index
-		/// 0 is not cut, so "\0abc" stays as it is.
+		/// buffers end where the data ends. For example, "abc\0\0\0" becomes "abc", and an empty
+		/// buffer "\0\0\0" becomes "".
 		/// </summary>
 		private void FilterNull(ref string sSource)
 		{
 			sSource = sSource ?? "";
 			int nTermin = sSource.IndexOf('\0');
-			if (nTermin > 0)
+			if (nTermin >= 0)
 			{
 				sSource = sSource.Substring(0, nTermin);
 			}

@@ -31,22 +31,22 @@ namespace Garranix.Tools
             psi.CreateNoWindow = true;
             psi.UseShellExecute = false;
             
-            Process stop = Process.Start(psi);
-            stop.WaitForExit();
+            using (Process stop = Process.Start(psi))
+                stop.WaitForExit();
 
             TheLog.WriteLine("Starting IIS", null);
             psi = new ProcessStartInfo("iisreset");
             psi.UseShellExecute = false;
             psi.CreateNoWindow = true;
-            Process restart = Process.Start(psi);
-            restart.WaitForExit();
+            using (Process restart = Process.Start(psi))
+                restart.WaitForExit();
         }
 
         public static Version GetIISVersion()
         {
             // Opens the 64-bit registry view so a 32-bit process reads the real InetStp key rather
             // than the redirected copy.
-            RegistryKey local = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+            using (RegistryKey local = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
             using (RegistryKey key = local.OpenSubKey(@"Software\Microsoft\InetStp", false))
             {
                 if (key != null)
@@ -139,8 +139,7 @@ namespace Garranix.Tools
                 {
                     var website = cp["list"];
 
-                    // A bare switch yields "true", which here means the default web site. With no
-                    // value at all, the whole structure is listed.
+                    // A bare switch yields "true", which here means the default web site.
                     if (website == "true")
                         website = _rsdiis.GetDefaultWebSite();
                    

@@ -586,19 +586,22 @@ namespace Garranix.Classes.IIS.Wrapper
         {
             // The 64-bit registry view is opened explicitly so a 32-bit process reads the same
             // keys as a 64-bit one. Either uninstall key being present counts as installed.
-            var registryBaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-            bool retVal = registryBaseKey.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{C4C36B6D-0400-4160-B9A1-7F0E44F626ED}") != null;
-            bool retVal2 = registryBaseKey.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{E59555E2-6572-4BA5-90A9-3D2327739979}") != null;
+            using (var registryBaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+            using (var uninstallKey = registryBaseKey.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{C4C36B6D-0400-4160-B9A1-7F0E44F626ED}"))
+            using (var uninstallKey2 = registryBaseKey.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{E59555E2-6572-4BA5-90A9-3D2327739979}"))
+            {
+                bool retVal = uninstallKey != null;
+                bool retVal2 = uninstallKey2 != null;
             
-            return retVal || retVal2;
+                return retVal || retVal2;
+            }
         }
 
         private bool IIS75_IsWebDAVInstalled()
         {
             var sDavOperatePath = Tools.Get64bitSystem32Folder();
             var sWebDAVPath = Path.Combine(sDavOperatePath, "InetSrv\\webdav.dll");
-            var registryBaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-
+            using (var registryBaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
             using(var registryKey  = registryBaseKey.OpenSubKey(@"Software\Microsoft\InetStp\Components"))
             {
                 if (registryKey == null) return false;

@@ -13,7 +13,7 @@ namespace Garranix.Classes.IIS.Wrapper
         public static Version GetIISVersion()
         {
             // Read as Garranix.Tools reads it: the 64-bit view, and 0.0 when IIS is unknown.
-            RegistryKey local = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+            using (RegistryKey local = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
             using (RegistryKey key = local.OpenSubKey(@"Software\Microsoft\InetStp", false))
             {
                 if (key != null)
