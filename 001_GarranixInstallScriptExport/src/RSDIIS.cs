@@ -183,10 +183,7 @@ namespace Garranix.InstallScript.Export
 				// Teardown our own custom site.
 				foreach (string webSite in _galraFen.GetWebSiteNameByPort(8131))
 				{
-					// Each lambda gets its own copy of the name, rather than capturing the shared
-					// loop variable.
-					string website = webSite;
-					Retry.OnResultOrEx(() => _galraFen.RemoveWebSite(website));
+					Retry.OnResultOrEx(() => _galraFen.RemoveWebSite(webSite));
 				}
 
 				// Refresh is called so that later reads see the removals.
@@ -203,7 +200,7 @@ namespace Garranix.InstallScript.Export
 			{
 				// This is assigned inside the block and logged after it, once the default-site
 				// work is done.
-				bool webDAVKeepAlive;
+				bool wcfServiceQueryKeepAlive;
 				{
 					TheLog.WriteLine("Installing New Website");
 					TheLog.WriteLine("----------------------");
@@ -296,9 +293,9 @@ namespace Garranix.InstallScript.Export
 					_galraFen.SetAllowKeepAlive(defaultWebSite + "/WcfServiceQuery/", false); // TURN THIS OFF AS ITS A CAUSE OF SOCKET LEAKS!!!! 11.2007
 					// The value is read back, so the log shows what IIS actually holds rather than
 					// what was requested.
-					webDAVKeepAlive = _galraFen.GetAllowKeepAlive(defaultWebSite + "/WcfServiceQuery/");
+					wcfServiceQueryKeepAlive = _galraFen.GetAllowKeepAlive(defaultWebSite + "/WcfServiceQuery/");
 				}
-				TheLog.WriteLine("WcfServiceQuery Keep-Alive set to " + (webDAVKeepAlive? "True" : "False"));
+				TheLog.WriteLine("WcfServiceQuery Keep-Alive set to " + (wcfServiceQueryKeepAlive? "True" : "False"));
 
 				// The Garranix site on port 8131 needs multiple-site support. Without it, only the
 				// /Garranix application under the default site exists.
@@ -383,8 +380,8 @@ namespace Garranix.InstallScript.Export
 				// 86400 seconds is 24 hours of client caching.
 				_galraFen.SetCacheControlMaxAge(defaultWebSite + "/StoreFinance/", 86400);
 				// The value is read back, so the log reflects the stored value.
-				double testOt = _galraFen.GetCacheControlMaxAge(defaultWebSite + "/StoreFinance/");
-				TheLog.WriteLine("StoreFinance CacheControl MaxAge set to " + testOt);
+				double storeFinanceCacheCtrlMaxAge = _galraFen.GetCacheControlMaxAge(defaultWebSite + "/StoreFinance/");
+				TheLog.WriteLine("StoreFinance CacheControl MaxAge set to " + storeFinanceCacheCtrlMaxAge);
 
 
 				TheLog.WriteLine("----------------------");
@@ -400,7 +397,7 @@ namespace Garranix.InstallScript.Export
 				// These are filled inside the block and logged after it.
 				double oscWebCacheCtrlMaxAge;
 				double rsdWebCacheCtrlMaxAge;
-				bool webDAVKeepAlive;
+				bool wcfServiceQueryKeepAlive;
 				{
 					TheLog.WriteLine("Installing New Website");
 					TheLog.WriteLine("----------------------");
@@ -497,11 +494,11 @@ namespace Garranix.InstallScript.Export
 					_galraFen.Refresh();
 					oscWebCacheCtrlMaxAge = _galraFen.GetCacheControlMaxAge(defaultWebSite + "/OSC_Web/");
 					rsdWebCacheCtrlMaxAge = _galraFen.GetCacheControlMaxAge(defaultWebSite + "/Garranix/");
-					webDAVKeepAlive = _galraFen.GetAllowKeepAlive(defaultWebSite + "/WcfServiceQuery/");
+					wcfServiceQueryKeepAlive = _galraFen.GetAllowKeepAlive(defaultWebSite + "/WcfServiceQuery/");
 				}
 				TheLog.WriteLine("OSC_Web CacheControl MaxAge set to " + oscWebCacheCtrlMaxAge);
 				TheLog.WriteLine("Garranix CacheControl MaxAge set to " + rsdWebCacheCtrlMaxAge);
-				TheLog.WriteLine("WcfServiceQuery Keep-Alive set to " + (webDAVKeepAlive ? "True" : "False"));
+				TheLog.WriteLine("WcfServiceQuery Keep-Alive set to " + (wcfServiceQueryKeepAlive ? "True" : "False"));
 
 				if (_galraFen.SupportsMultipleWebSites)
 				{
