@@ -40,9 +40,7 @@ namespace Garranix.InstallScript.Export
 
             string resourceAssemblyName = resourceNamespace + ".Resources." + new AssemblyName(args.Name).Name + ".dll";
 
-            Assembly loadAssemblyFromResource = LoadAssemblyFromResource(resourceAssemblyName);
-
-            return loadAssemblyFromResource;
+            return LoadAssemblyFromResource(resourceAssemblyName);
         }
 
         /// <summary>
@@ -65,9 +63,7 @@ namespace Garranix.InstallScript.Export
                 resourceStream.Read(buffer, 0, buffer.Length);
                 // Loading from bytes gives the assembly no load location, and each resolve of the
                 // same name loads a separate copy.
-                Assembly assembly = Assembly.Load(buffer);
-
-                return assembly;
+                return Assembly.Load(buffer);
             }
         }
     }

@@ -35,9 +35,7 @@ namespace Garranix.Tools
                 // ReSharper disable once MustUseReturnValue
                 stream.Read(assemblyData, 0, assemblyData.Length);
 
-                Assembly asm = Assembly.Load(assemblyData);
-
-                return asm;
+                return Assembly.Load(assemblyData);
             }
         }
     }

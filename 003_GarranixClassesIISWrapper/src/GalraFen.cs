@@ -590,10 +590,7 @@ namespace Garranix.Classes.IIS.Wrapper
             using (var uninstallKey = registryBaseKey.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{C4C36B6D-0400-4160-B9A1-7F0E44F626ED}"))
             using (var uninstallKey2 = registryBaseKey.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{E59555E2-6572-4BA5-90A9-3D2327739979}"))
             {
-                bool retVal = uninstallKey != null;
-                bool retVal2 = uninstallKey2 != null;
-            
-                return retVal || retVal2;
+                return uninstallKey != null || uninstallKey2 != null;
             }
         }
 
