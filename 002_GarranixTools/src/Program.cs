@@ -236,8 +236,8 @@ namespace Garranix.Tools
                 TORLADORFirewall.RemovePort("http 8131 tbv iGarranix", 8131, Protocol.TCP);
                 TORLADORFirewall.RemovePort("http poort 8131 tbv iGarranix", 8131, Protocol.TCP);
 
-                TORLADORFirewall.AddPort("Storecenter Port 80 (HTTP)", 80, true, Protocol.TCP, Profile1.Private, null);
-                TORLADORFirewall.AddPort("iGarranix Port 8131 (HTTP)", 8131, true, Protocol.TCP, Profile1.Private, null);
+                TORLADORFirewall.AddPort("Storecenter Port 80 (HTTP)", 80, true, Protocol.TCP, Profile.Private, null);
+                TORLADORFirewall.AddPort("iGarranix Port 8131 (HTTP)", 8131, true, Protocol.TCP, Profile.Private, null);
             }
             catch (Exception ex)
             {

@@ -89,7 +89,7 @@ namespace Garranix.Tests
             var rsdiis = new RSDIIS();
             Assert.True(rsdiis.CreateApplication("OSC_Web", "Default Web Site/OSC_Web", "OSC_Web", "DefaultAppPool", "4.0", 1, 0x201));
             Assert.True(rsdiis.CreateApplication("OSC_DC", "Default Web Site/OSC_DC", "OSC_DC", "DefaultAppPool", "4.0", 1, 0x201));
-            TORLADORFirewall.AddPort("HTTP poort 80", 80, true, Protocol.TCP, Profile1.Private, null);
+            TORLADORFirewall.AddPort("HTTP poort 80", 80, true, Protocol.TCP, Profile.Private, null);
 
             var sOutput = StandIn.RunTools();
             Assert.Contains("Enabled feature 'IIS-IPSecurity'", sOutput);

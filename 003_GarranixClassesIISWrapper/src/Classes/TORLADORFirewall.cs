@@ -7,7 +7,7 @@ namespace Garranix.Classes
         TCP
     }
 
-    public enum Profile1
+    public enum Profile
     {
         Private
     }
@@ -33,7 +33,7 @@ namespace Garranix.Classes
         /// <summary>
         /// sRemoteAddresses is a comma separated list; null lets any address in.
         /// </summary>
-        public static void AddPort(string sName, int nPort, bool bEnabled, Protocol protocol, Profile1 profile, string sRemoteAddresses)
+        public static void AddPort(string sName, int nPort, bool bEnabled, Protocol protocol, Profile profile, string sRemoteAddresses)
         {
             var sArgs = string.Format("advfirewall firewall add rule name=\"{0}\" dir=in action=allow protocol={1} localport={2} profile={3} enable={4}",
                 sName, protocol, nPort, profile.ToString().ToLower(), bEnabled ? "yes" : "no");
